@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -134,6 +136,73 @@ namespace XMLToolsInstaller
 
             txbLog.Text += item;
             txbLog.ScrollToEnd();
+        }
+
+        /// <summary>
+        /// The folder under the user's application data that holds the simulator's dll.xml.
+        /// </summary>
+        private static string DllXmlFolder(SimulatorDetection.SimulatorVersion version)
+        {
+            switch (version)
+            {
+                case SimulatorDetection.SimulatorVersion.FSX_SE:
+                    return @"Microsoft\FSX-SE";
+                case SimulatorDetection.SimulatorVersion.P3Dv1:
+                    return @"Lockheed Martin\Prepar3D";
+                case SimulatorDetection.SimulatorVersion.P3Dv2:
+                    return @"Lockheed Martin\Prepar3D v2";
+                case SimulatorDetection.SimulatorVersion.P3Dv3:
+                    return @"Lockheed Martin\Prepar3D v3";
+                case SimulatorDetection.SimulatorVersion.P3Dv4:
+                    return @"Lockheed Martin\Prepar3D v4";
+                case SimulatorDetection.SimulatorVersion.P3Dv5:
+                    return @"Lockheed Martin\Prepar3D v5";
+                default:
+                    return @"Microsoft\FSX";
+            }
+        }
+
+        /// <summary>
+        /// Writes the library into the simulator's Modules folder and registers it in that
+        /// simulator's dll.xml, updating an XMLTools entry that is already there. Any exception
+        /// is logged and returns false.
+        /// </summary>
+        private bool InstallTo(SimulatorDetection.SimulatorVersion version, string path)
+        {
+            try
+            {
+                bool is64Bit = version == SimulatorDetection.SimulatorVersion.P3Dv4 || version == SimulatorDetection.SimulatorVersion.P3Dv5;
+                string modulePath = is64Bit ? @"Modules\XMLTools64.dll" : @"Modules\XMLTools.dll";
+
+                Directory.CreateDirectory(path + "Modules");
+                File.WriteAllBytes(path + modulePath, is64Bit ? Properties.Resources.XMLTools64 : Properties.Resources.XMLTools);
+
+                string dllXmlPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), DllXmlFolder(version), "dll.xml");
+                XDocument dllXml = File.Exists(dllXmlPath) ? XDocument.Load(dllXmlPath) : new XDocument(new XElement("SimBase.Document", new XAttribute("Type", "Launch")));
+
+                XElement addon = dllXml.Root.Elements("Launch.Addon").FirstOrDefault(element => (string)element.Element("Name") == "XMLTools");
+
+                if (addon == null)
+                {
+                    addon = new XElement("Launch.Addon");
+                    dllXml.Root.Add(addon);
+                }
+
+                addon.SetElementValue("Name", "XMLTools");
+                addon.SetElementValue("Disabled", "False");
+                addon.SetElementValue("Path", modulePath);
+
+                Directory.CreateDirectory(Path.GetDirectoryName(dllXmlPath));
+                dllXml.Save(dllXmlPath);
+
+                Log($"{SimName(version)}: XMLTools installed.");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log($"{SimName(version)}: XMLTools could not be installed. {ex.Message}");
+                return false;
+            }
         }
 
         private void RunInstallation()
