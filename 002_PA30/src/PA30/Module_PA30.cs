@@ -17,7 +17,6 @@ namespace PA30 {
 
         enum Tabs { Radios, Visual};
         public int unit; public bool unitinit;
-        public Module_PA30 ContentGrid;
 
         #endregion
 
@@ -54,6 +53,9 @@ namespace PA30 {
             FSVersion();
 
             cmb_unit.SelectedIndex = 0;
+            // UnitChange has put a stored unit other than 0 back; from here on the user's picks
+            // stand, also when the reset above changed nothing.
+            unitinit = true;
         }
 
 
@@ -381,8 +383,8 @@ namespace PA30 {
         private void btn_save_Click(object sender, RoutedEventArgs e) { write_settings(); readwrite_aircraftcfg(); }
 
         private void UnitChange(object sender, SelectionChangedEventArgs e) {
-            // Only the first change away from the stored unit is reverted; after that the user's
-            // selections stand.
+            // Only ActivateModule's reset to 0 is reverted to the stored unit; ActivateModule then
+            // sets unitinit, so the user's selections stand.
             if (!unitinit) {
                 if (cmb_unit.SelectedIndex != unit) {
                     
