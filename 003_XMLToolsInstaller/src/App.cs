@@ -22,17 +22,12 @@ namespace XMLToolsInstaller
         {
             passiveMode = args.Any(arg => string.Equals(arg, "/passive", StringComparison.OrdinalIgnoreCase) || string.Equals(arg, "-passive", StringComparison.OrdinalIgnoreCase));
 
-            foreach (SimulatorDetection.SimulatorVersion version in Enum.GetValues(typeof(SimulatorDetection.SimulatorVersion)))
-            {
-                if (args.Any(arg => string.Equals(arg, version.ToString(), StringComparison.OrdinalIgnoreCase)))
-                {
-                    preselectedSims.Add(version);
-                }
-            }
+            SimulatorDetection.SimulatorVersion[] versions = (SimulatorDetection.SimulatorVersion[])Enum.GetValues(typeof(SimulatorDetection.SimulatorVersion));
+            preselectedSims.AddRange(versions.Where(version => args.Any(arg => string.Equals(arg, version.ToString(), StringComparison.OrdinalIgnoreCase))));
 
             if (preselectedSims.Count == 0)
             {
-                preselectedSims.AddRange(Enum.GetValues(typeof(SimulatorDetection.SimulatorVersion)).Cast<SimulatorDetection.SimulatorVersion>());
+                preselectedSims.AddRange(versions);
             }
 
             App app = new App();
