@@ -72,20 +72,23 @@ public class FileDownloadTests : IDisposable
     }
 
     [Theory]
-    [InlineData(true, 4000)]
-    [InlineData(false, 70000)]
-    public void PartialFileIsResumedOnlyWhereTheServerTakesByteRanges(bool acceptRanges, int partial)
+    [InlineData(true, true, 4000)]
+    [InlineData(false, false, 70000)]
+    // The Accept-Ranges header does not tell whether this response honours the range.
+    [InlineData(true, false, 4000)]
+    [InlineData(false, true, 70000)]
+    public void PartialFileIsResumedOnlyWhereTheServerTakesByteRanges(bool partialContent, bool acceptRanges, int partial)
     {
         // A partial file that cannot be resumed may be a stale one, longer than the new download.
-        File.WriteAllBytes(file, acceptRanges ? Data.Take(partial).ToArray() : new byte[partial]);
+        File.WriteAllBytes(file, partialContent ? Data.Take(partial).ToArray() : new byte[partial]);
         string requested = null;
         Serve((response, range) =>
         {
             requested = range;
-            if (acceptRanges)
+            if (acceptRanges) response.AddHeader("Accept-Ranges", "bytes");
+            if (partialContent)
             {
                 response.StatusCode = 206;
-                response.AddHeader("Accept-Ranges", "bytes");
                 Send(response, partial);
             }
             else Send(response, 0);

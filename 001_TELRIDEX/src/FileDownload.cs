@@ -5,7 +5,7 @@ using System.Threading;
 
 /// <summary>
 /// Downloads one URI to one file on a worker thread; a later Start or Resume appends to whatever
-/// bytes the file already holds when the server accepts byte ranges.
+/// bytes the file already holds when the server answers the range with partial content.
 /// </summary>
 class FileDownload
 {
@@ -38,6 +38,7 @@ class FileDownload
 
     private void thread_proc()
     {
+        WebResponse response = null;
         try
         {
             long complete = 0;
@@ -57,19 +58,19 @@ class FileDownload
                 request.AddRange(complete);
             }
 
-            WebResponse response = request.GetResponse();
+            response = request.GetResponse();
 
             // ContentLength counts only the remaining bytes, so the existing length is added back:
             // 6000 remaining plus 4000 on disk gives a total of 10000.
             long total = response.ContentLength + complete;
-            bool resumable = String.Compare(response.Headers["Accept-Ranges"], "bytes", true) == 0;
+            bool resumable = ((HttpWebResponse)response).StatusCode == HttpStatusCode.PartialContent;
 
             byte[] buf = new byte[1024];
 
             using (FileStream fs = File.OpenWrite(file_path))
             {
-                // Without an "Accept-Ranges: bytes" header the server is assumed to resend the
-                // whole file, so the partial file is truncated and counting restarts from zero.
+                // Any answer other than 206 Partial Content resends the whole file, so the partial
+                // file is truncated and counting restarts from zero.
                 if (resumable)
                 {
                     fs.Seek(0, SeekOrigin.End);
@@ -155,6 +156,10 @@ class FileDownload
             // Log the exception and notify user about it
             System.Diagnostics.Debugger.Log(0, "FileDownloadLibrary:Exception", e.ToString());
             if (OnStatusChange != null) OnStatusChange(this, FileDownloadStatusChange.Exception);
+        }
+        finally
+        {
+            if (response != null) response.Close();
         }
     }
 

@@ -63,6 +63,7 @@ namespace TELRIDEX {
         private BackgroundWorker bkgwkr_update;
 
         public static void ExtractFileFromResources(string filename, string location, bool overwrite) {
+            if(!overwrite && File.Exists(location)) return;
             Stream stream = Application.GetResourceStream(new Uri("pack://application:,,,/" + filename)).Stream;
             if(stream != null) {
                 if(overwrite && File.Exists(filename)) File.Delete(filename);
@@ -113,6 +114,8 @@ namespace TELRIDEX {
                         try {
                             Assembly assembly = Assembly.LoadFile(Environment.CurrentDirectory + "\\" + string_current);
                             foreach(Type type_current in assembly.GetExportedTypes()) {
+                                // Exported helper types that cannot be created or hold no ContentGrid are not modules.
+                                if(type_current.IsAbstract || type_current.GetConstructor(Type.EmptyTypes) == null || type_current.GetMember("ContentGrid").Length == 0) continue;
                                 dynamic dyn_current = Activator.CreateInstance(type_current);
                                 if(dyn_current.ContentGrid != null) {
                                     // VAMS module

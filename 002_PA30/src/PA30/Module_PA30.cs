@@ -358,7 +358,7 @@ namespace PA30 {
                         "Freeradio_WX_Panel.cfg",
                     };
                     if (Directory.Exists(PA30Path)) {
-						// SelectedIndex of -1 or beyond the array throws and is swallowed, leaving
+						// SelectedIndex of -1 or beyond the array throws and is reported, leaving
 						// panel.cfg unchanged.
 						String source = panelconfigpath + files[cmb_unit.SelectedIndex];
 						String destination = PA30Path + "panel.cfg";
@@ -367,7 +367,9 @@ namespace PA30 {
 
                     }
                 }
-                catch { }
+                catch (Exception ex) {
+                    MessageBox.Show("There was an error updating the panel.cfg in \"" + SimPath + "\".\r\n\r\nException text:\r\n" + ex.ToString(), "I/O Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
 
 
