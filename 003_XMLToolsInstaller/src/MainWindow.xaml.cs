@@ -211,7 +211,7 @@ namespace XMLToolsInstaller
             // silent mode, so the window stays open for the user to retry instead of closing.
             if (App.FindWindow("FS98Main", null) != IntPtr.Zero)
             {
-                MessageBox.Show($"The XMLTools installer has detected that your simulator is running. Please close it before continuing.", $"Simulator Running", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                MessageBox.Show("The XMLTools installer has detected that your simulator is running. Please close it before continuing.", "Simulator Running", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 App.passiveMode = false;
                 return;
             }
@@ -271,7 +271,7 @@ namespace XMLToolsInstaller
                             // window does not close.
                             if (App.passiveMode)
                             {
-                                MessageBox.Show($"An error occurred while installing XMLTools. Please check the log.", $"Installation Error", MessageBoxButton.OK, MessageBoxImage.Stop);
+                                MessageBox.Show("An error occurred while installing XMLTools. Please check the log.", "Installation Error", MessageBoxButton.OK, MessageBoxImage.Stop);
                                 App.passiveMode = false;
                             }
                         }

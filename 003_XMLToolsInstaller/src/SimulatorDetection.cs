@@ -41,23 +41,23 @@ namespace XMLToolsInstaller
         {
             Dictionary<SimulatorVersion, string> simulators = new Dictionary<SimulatorVersion, string>();
 
-            bool assFSXSE = false;
-            bool asFSXSEDetected = false;
+            bool fsxSECoexists = false;
+            bool fsxSEDetected = false;
 
             try
             {
                 // -1 stands for "setting absent". Any value other than -1 means the Steam Edition
                 // is installed; only 1 means it runs side by side with a boxed install under its
                 // own key.
-                int assFSXSERegSetting = GetValue<int>(@"HKEY_CURRENT_USER\Software\Microsoft\Microsoft Games\Flight Simulator - Steam Edition", "Co-Existence", -1);
+                int fsxSECoexistenceSetting = GetValue<int>(@"HKEY_CURRENT_USER\Software\Microsoft\Microsoft Games\Flight Simulator - Steam Edition", "Co-Existence", -1);
 
-                if (assFSXSERegSetting != -1)
+                if (fsxSECoexistenceSetting != -1)
                 {
-                    asFSXSEDetected = true;
+                    fsxSEDetected = true;
 
-                    if (assFSXSERegSetting == 1)
+                    if (fsxSECoexistenceSetting == 1)
                     {
-                        assFSXSE = true;
+                        fsxSECoexists = true;
                     }
                 }
             }
@@ -65,7 +65,7 @@ namespace XMLToolsInstaller
 
             // Boxed FSX is read from the shared key only when that key cannot belong to the Steam
             // Edition: either SE coexists under its own key, or SE was not detected.
-            if (assFSXSE || !asFSXSEDetected)
+            if (fsxSECoexists || !fsxSEDetected)
             {
                 try
                 {
@@ -93,11 +93,11 @@ namespace XMLToolsInstaller
             {
                 string fsxse = null;
 
-                if (assFSXSE)
+                if (fsxSECoexists)
                 {
                     fsxse = GetValue<string>(@"HKEY_CURRENT_USER\Software\Microsoft\Microsoft Games\Flight Simulator - Steam Edition\10.0", "AppPath");
                 }
-                else if (asFSXSEDetected)
+                else if (fsxSEDetected)
                 {
                     // Without coexistence the Steam Edition takes over the shared FSX key, so the
                     // path is read there and recorded as FSX_SE_AS_FSX rather than FSX.
@@ -113,7 +113,7 @@ namespace XMLToolsInstaller
                         fsxse += "\\";
                     }
 
-                    if (!assFSXSE)
+                    if (!fsxSECoexists)
                     {
                         simulators.Add(SimulatorVersion.FSX_SE_AS_FSX, fsxse);
                     }
