@@ -126,7 +126,7 @@ namespace TELRIDEX {
                                     module.Version = assembly.GetName().Version.ToString();
                                     module.ObjectName = dyn_current.GetObjectName();
                                     if(!names.Contains(module.ObjectName)) {
-                                        if(string_current.Replace("Modules" + "\\", "").ToLower() == module.ObjectName.ToLower() + ".dll") {
+                                        if(string_current.Replace("Modules\\", "").ToLower() == module.ObjectName.ToLower() + ".dll") {
                                             ModuleController.Modules.Add(module);
                                             names.Add(module.ObjectName);
                                         }
@@ -195,7 +195,7 @@ namespace TELRIDEX {
                 img.VerticalAlignment = VerticalAlignment.Top;
                 img.Width = 237;
                 img.Height = 110;
-                img.Source = (ModuleController.Modules[i].ModuleImage as System.Windows.Media.Imaging.BitmapImage);
+                img.Source = ModuleController.Modules[i].ModuleImage;
                 grd_bk.Children.Add(img);
 
                 Button btn = new Button();
@@ -206,7 +206,7 @@ namespace TELRIDEX {
                 btn.FontSize = 16;
                 btn.HorizontalAlignment = HorizontalAlignment.Stretch;
                 btn.VerticalAlignment = VerticalAlignment.Stretch;
-                btn.Style = (Style)this.FindResource("btn_addons") as Style;
+                btn.Style = (Style)this.FindResource("btn_addons");
                 btn.Tag = i;
                 btn.Click += btn_Click;
                 Grid.SetRow(btn, 2);
@@ -268,13 +268,13 @@ namespace TELRIDEX {
                     try {
                         var xml_local = XElement.Load(_path);
                         var xml_online = XElement.Parse(CWebRequest(new Uri("https://pelleno.example/flight/TELRIDEX/Versions/" + (string)e.Argument + "/" + System.IO.Path.GetFileName(_path))));
-                        string ver_local = xml_local.Element("Version").Value.ToString();
-                        string ver_online = xml_online.Element("Version").Value.ToString();
+                        string ver_local = xml_local.Element("Version").Value;
+                        string ver_online = xml_online.Element("Version").Value;
                         CVersion Local = new CVersion(ver_local);
                         CVersion Online = new CVersion(ver_online);
                         if(Online.IsNewerThan(Local)) {
                             e.Result = true;
-                             update_download_url = xml_online.Element("Url").Value.ToString();
+                             update_download_url = xml_online.Element("Url").Value;
                              update_download_location = "Downloads\\" + (string)e.Argument + ".exe";
                             if(File.Exists(update_download_location)) File.Delete(update_download_location);
                             break;
