@@ -84,7 +84,7 @@ namespace PA30 {
                     }
                 #endregion
             }
-            catch (Exception e) {
+            catch (Exception) {
 
             }
             // IF MS store
@@ -106,7 +106,7 @@ namespace PA30 {
                             if (Directory.Exists(AppPath + @"SimObjects\Airplanes\MV_Twinkie"))
                                 sim_paths.Add(AppPath);
                         }
-                    } catch (Exception e) {
+                    } catch (Exception) {
 
                     }
                 #endregion
@@ -130,7 +130,7 @@ namespace PA30 {
                         sim_paths.Add(AppPath);
                 }
             }
-            catch (Exception e) {
+            catch (Exception) {
 
             }
 
@@ -147,7 +147,7 @@ namespace PA30 {
                         sim_paths.Add(AppPath);
                 }
             }
-            catch (Exception e) {
+            catch (Exception) {
             }
             try {
                 string AppPath = GetValue<string>(@"HKEY_CURRENT_USER\Software\Lockheed Martin\Prepar3D v2", "AppPath", null);
@@ -160,7 +160,7 @@ namespace PA30 {
                         sim_paths.Add(AppPath);
                 }
             }
-            catch (Exception e) {
+            catch (Exception) {
             }
             try {
                 string AppPath = GetValue<string>(@"HKEY_CURRENT_USER\Software\Lockheed Martin\Prepar3D v3", "AppPath", null);
@@ -173,7 +173,7 @@ namespace PA30 {
                         sim_paths.Add(AppPath);
                 }
             }
-            catch (Exception e) {
+            catch (Exception) {
             }
             try {
                 string AppPath = GetValue<string>(@"HKEY_CURRENT_USER\Software\Lockheed Martin\Prepar3D v4", "AppPath", null);
@@ -186,7 +186,7 @@ namespace PA30 {
                         sim_paths.Add(AppPath);
                 }
             }
-            catch (Exception e) {
+            catch (Exception) {
             }
         }
 
